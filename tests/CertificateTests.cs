@@ -94,7 +94,7 @@ public unsafe class CertificateTests : IDisposable
         Assert.Equal(0, Trust(pem, dest));
         Assert.Equal(File.ReadAllBytes(pem), File.ReadAllBytes(dest));
         File.WriteAllText(dest, "kept");
-        Assert.Equal(0, Trust(pem, dest));
+        Assert.Equal(-2147467259, Trust(pem, dest));
         Assert.Equal("kept", File.ReadAllText(dest));
     }
 

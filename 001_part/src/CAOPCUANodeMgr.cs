@@ -199,7 +199,8 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         ServerSystemContext systemContext = m_systemContext.Copy(context);
 
         Monitor.Enter(m_cs);
-
+        try
+        {
             for (int i = 0; i < monitoredItems.Count; i++)
             {
                 if (processedItems[i])
@@ -211,8 +212,11 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
                 errors[i] = DeleteMonitoredItem(systemContext, monitoredItems[i], out processed);
                 processedItems[i] = processed;
             }
-
-        Monitor.Exit(m_cs);
+        }
+        finally
+        {
+            Monitor.Exit(m_cs);
+        }
     }
 
 
@@ -228,7 +232,8 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         ServerSystemContext systemContext = m_systemContext.Copy(context);
 
         Monitor.Enter(m_cs);
-
+        try
+        {
             for (int i = 0; i < monitoredItems.Count; i++)
             {
                 itemToModify = itemsToModify[i];
@@ -243,8 +248,11 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
                 errors[i] = ModifyMonitoredItem(systemContext, context.DiagnosticsMask, timestampsToReturn, monitoredItems[i], itemToModify, out filterResult);
                 filterErrors[i] = filterResult;
             }
-
-        Monitor.Exit(m_cs);
+        }
+        finally
+        {
+            Monitor.Exit(m_cs);
+        }
  
     }
 
@@ -343,7 +351,8 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         ServerSystemContext systemContext = m_systemContext.Copy(context);
 
         Monitor.Enter(m_cs);
-
+        try
+        {
             for (int i = 0; i < monitoredItems.Count; i++)
             {
                 if (processedItems[i])
@@ -357,8 +366,11 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
             }
 
         Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] end", new object[0]);
- 
-        Monitor.Exit(m_cs);
+        }
+        finally
+        {
+            Monitor.Exit(m_cs);
+        }
 
     }
 
@@ -368,7 +380,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         try
         {
             // sNodeId must be a null-terminated UTF-16 string. A node that is not a DataItemState
-            // throws on the cast; the catch logs it and the method still returns 0.
+            // throws on the cast; the catch logs it and the method returns E_FAIL.
             DataItemState variable = (DataItemState)FindNodeByNodeId(sNodeId);
 
             if (variable == null)
@@ -389,6 +401,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         catch (Exception ex)
         {
              System.Diagnostics.Debug.WriteLine("[CAOPCUANodeMgr::UpdateTag] Exception. {0}", ex.Message);
+             return unchecked((int)0x80004005); // E_FAIL
         }
         finally
         {
@@ -422,6 +435,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine("[CAOPCUANodeMgr::UpdateTagWithTimestampe] Exception. {0}", ex.Message);
+            return unchecked((int)0x80004005); // E_FAIL
         }
         finally
         {
@@ -432,32 +446,39 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
 
     unsafe public int RemoveTag(char* sNodeId)
     {
-
-        BaseDataVariableState variable = (BaseDataVariableState)FindNodeByNodeId(sNodeId);
-
-        if (variable == null)
-            return unchecked((int)0x80004005); // E_FAIL
-
-        List<Opc.Ua.Server.LocalReference> referencesToRemove = new List<Opc.Ua.Server.LocalReference>();
-        // The node is deleted first. RemovePredefinedNode then collects references that other node
-        // managers hold to it.
-        DeleteNode(SystemContext, variable.NodeId);
-        RemovePredefinedNode(SystemContext, variable, referencesToRemove);
-
-        if (referencesToRemove.Count > 0)
+        Monitor.Enter(m_cs);
+        try
         {
-            // Removes those references from the master node manager, so browsing other nodes no
-            // longer leads to the removed tag.
-            m_server.NodeManager.RemoveReferences(referencesToRemove);
+            BaseDataVariableState variable = (BaseDataVariableState)FindNodeByNodeId(sNodeId);
+
+            if (variable == null)
+                return unchecked((int)0x80004005); // E_FAIL
+
+            List<Opc.Ua.Server.LocalReference> referencesToRemove = new List<Opc.Ua.Server.LocalReference>();
+            // The node is deleted first. RemovePredefinedNode then collects references that other node
+            // managers hold to it.
+            DeleteNode(SystemContext, variable.NodeId);
+            RemovePredefinedNode(SystemContext, variable, referencesToRemove);
+
+            if (referencesToRemove.Count > 0)
+            {
+                // Removes those references from the master node manager, so browsing other nodes no
+                // longer leads to the removed tag.
+                m_server.NodeManager.RemoveReferences(referencesToRemove);
+            }
+
+            variable.ClearChangeMasks(SystemContext, true);
+
+            string strNodeId = new String(sNodeId);
+            // The key is the text passed in. It matches only if it equals the NodeId.Format() text
+            // used when the node was added, for example "ns=2;i=5"; otherwise the entry stays.
+            m_NodeDictionary.Remove(strNodeId);
+            return 0;
         }
-
-        variable.ClearChangeMasks(SystemContext, true);
-
-        string strNodeId = new String(sNodeId);
-        // The key is the text passed in. It matches only if it equals the NodeId.Format() text
-        // used when the node was added, for example "ns=2;i=5"; otherwise the entry stays.
-        m_NodeDictionary.Remove(strNodeId);
-        return 0;
+        finally
+        {
+            Monitor.Exit(m_cs);
+        }
     }
 
    /// <summary>
@@ -1055,12 +1076,16 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         {
             try
             {
- 
+                // Stops the sampling timer, so it no longer calls DoSample after shutdown.
+                if (m_samplingTimer != null)
+                {
+                    m_samplingTimer.Dispose();
+                    m_samplingTimer = null;
+                }
             }
             finally
             {
-                // The base class is disposed in both branches, even if the empty try block is
-                // later filled and throws.
+                // The base class is disposed in both branches, even if the try block throws.
                 base.Dispose(true);
             }
         }

@@ -95,29 +95,25 @@ internal partial class Module1
 	internal unsafe static int UpdateTag(COPCUAWrapperImp* t, char* sNodeId, tagVARIANT* Value, ushort Quality)
 	{
 		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTag(sNodeId, Value, Quality);
-		return 0;
+		return ((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTag(sNodeId, Value, Quality);
 	}
 
 	internal unsafe static int UpdateTagWithTimestamp(COPCUAWrapperImp* t, char* sNodeId, tagVARIANT* Value, ushort Quality, _FILETIME timestamp)
 	{
 		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTagWithTimestampe(sNodeId, Value, Quality, timestamp);
-		return 0;
+		return ((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTagWithTimestampe(sNodeId, Value, Quality, timestamp);
 	}
 
 	internal unsafe static int RemoveTag(COPCUAWrapperImp* t, char* sNodeId)
 	{
 		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		((CAOPCUAServer)((GCHandle)intPtr).Target).RemoveTag(sNodeId);
-		return 0;
+		return ((CAOPCUAServer)((GCHandle)intPtr).Target).RemoveTag(sNodeId);
 	}
 
 	internal unsafe static int SetTagProperty(COPCUAWrapperImp* t, char* sNodeId, char* sPropertyName, tagVARIANT* Value)
 	{
 		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		((CAOPCUAServer)((GCHandle)intPtr).Target).SetTagProperty(sNodeId, sPropertyName, Value);
-		return 0;
+		return ((CAOPCUAServer)((GCHandle)intPtr).Target).SetTagProperty(sNodeId, sPropertyName, Value);
 	}
 
 	internal unsafe static int ExportCertificate(COPCUAWrapperImp* t, char* szSoruceCertFileName, char* szExportedFilePath)
@@ -153,10 +149,9 @@ internal partial class Module1
 
 	internal unsafe static int TrustCertificate(COPCUAWrapperImp* t, char* szCertFilePath, char* szTrustPath)
 	{
-		// bFailIfExists is 1, so a certificate already in the trust path is never overwritten.
-		// This returns 0 whether or not the copy succeeded.
-		Module1.CopyFileW(szCertFilePath, szTrustPath, 1);
-		return 0;
+		// bFailIfExists is 1, so a certificate already in the trust path is never overwritten;
+		// that, like any other failed copy, returns E_FAIL.
+		return (Module1.CopyFileW(szCertFilePath, szTrustPath, 1) != 0) ? 0 : -2147467259;
 	}
 
 	internal unsafe static int IsTheSameCertificate(COPCUAWrapperImp* t, char* szSourcePath, char* szDestPath)
