@@ -15,7 +15,7 @@ public unsafe class ServerTests
     {
         using (var host = new Host())
         {
-            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_part/config/OPCUAWrapper.Config.xml");
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../config/OPCUAWrapper.Config.xml");
             Assert.Equal(0, host.Start(config));
             DiagnosticsNodeManager diagnostics = host.Server.ServerInternal.DiagnosticsNodeManager;
             var organizes = Host.References(diagnostics.FindPredefinedNode(ObjectIds.ObjectsFolder, null))
