@@ -410,7 +410,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         return 0;
     }
 
-    unsafe public int UpdateTagWithTimestampe(char* sNodeId, tagVARIANT Value, ushort Quality, DateTime timestamp)
+    unsafe public int UpdateTagWithTimestamp(char* sNodeId, tagVARIANT Value, ushort Quality, DateTime timestamp)
     {
         Monitor.Enter(m_cs);
         try
@@ -434,7 +434,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine("[CAOPCUANodeMgr::UpdateTagWithTimestampe] Exception. {0}", ex.Message);
+            System.Diagnostics.Debug.WriteLine("[CAOPCUANodeMgr::UpdateTagWithTimestamp] Exception. {0}", ex.Message);
             return unchecked((int)0x80004005); // E_FAIL
         }
         finally

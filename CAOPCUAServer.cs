@@ -40,10 +40,10 @@ internal class CAOPCUAServer : StandardServer
 		return m_nodeManager.UpdateTag(sNodeId, *Value, Quality);
 	}
 
-	public unsafe int UpdateTagWithTimestampe(char* sNodeId, tagVARIANT* Value, ushort Quality, _FILETIME timestamp)
+	public unsafe int UpdateTagWithTimestamp(char* sNodeId, tagVARIANT* Value, ushort Quality, _FILETIME timestamp)
 	{
 		long fileTime = ((long)timestamp.dwHighDateTime << 32) | timestamp.dwLowDateTime;
-		return m_nodeManager.UpdateTagWithTimestampe(sNodeId, *Value, Quality, DateTime.FromFileTimeUtc(fileTime));
+		return m_nodeManager.UpdateTagWithTimestamp(sNodeId, *Value, Quality, DateTime.FromFileTimeUtc(fileTime));
 	}
 
 	public unsafe int RemoveTag(char* sNodeId)

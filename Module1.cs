@@ -20,7 +20,7 @@ internal partial class Module1
 	[DllImport("atl", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[PrePrepareMethod]
-	public unsafe static extern ATL.z* AssignString(ATL.z* @this, char* lpsz);
+	public unsafe static extern ATL.CStringW* AssignString(ATL.CStringW* @this, char* lpsz);
 
 	internal unsafe static int Initialize(COPCUAWrapperImp* t, char* sConfigPath)
 	{
@@ -32,7 +32,7 @@ internal partial class Module1
 		gchandle.Target = server;
 		// Offset 12 holds the native string that receives the configuration path.
 		char* string_ = (char*)((nint)t + 12);
-		Module1.AssignString((ATL.z*)string_, sConfigPath);
+		Module1.AssignString((ATL.CStringW*)string_, sConfigPath);
 		return 0;
 	}
 
@@ -42,7 +42,7 @@ internal partial class Module1
 		int result;
 		try
 		{
-			ApplicationConfiguration applicationConfiguration = Module1.gu(t);
+			ApplicationConfiguration applicationConfiguration = Module1.LoadApplicationConfiguration(t);
 			bool flag = null == applicationConfiguration;
 			if (flag)
 			{
@@ -57,7 +57,7 @@ internal partial class Module1
 				// certificate has been placed in the trust list, for example through
 				// TrustCertificate.
 				applicationConfiguration.SecurityConfiguration.AutoAcceptUntrustedCertificates = false;
-				((ServerBase)Module1.GetServer((af*)((nint)t + 8))).Start(applicationConfiguration);
+				((ServerBase)Module1.GetServer((gcroot*)((nint)t + 8))).Start(applicationConfiguration);
 				result = 0;
 			}
 		}
@@ -101,7 +101,7 @@ internal partial class Module1
 	internal unsafe static int UpdateTagWithTimestamp(COPCUAWrapperImp* t, char* sNodeId, tagVARIANT* Value, ushort Quality, _FILETIME timestamp)
 	{
 		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTagWithTimestampe(sNodeId, Value, Quality, timestamp);
+		return ((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTagWithTimestamp(sNodeId, Value, Quality, timestamp);
 	}
 
 	internal unsafe static int RemoveTag(COPCUAWrapperImp* t, char* sNodeId)
@@ -116,9 +116,9 @@ internal partial class Module1
 		return ((CAOPCUAServer)((GCHandle)intPtr).Target).SetTagProperty(sNodeId, sPropertyName, Value);
 	}
 
-	internal unsafe static int ExportCertificate(COPCUAWrapperImp* t, char* szSoruceCertFileName, char* szExportedFilePath)
+	internal unsafe static int ExportCertificate(COPCUAWrapperImp* t, char* szSourceCertFileName, char* szExportedFilePath)
 	{
-		X509Certificate2 x509Certificate = new X509Certificate2(new string(szSoruceCertFileName));
+		X509Certificate2 x509Certificate = new X509Certificate2(new string(szSourceCertFileName));
 		// FileMode.Create truncates an existing file. Load or write exceptions are not caught here
 		// and reach the caller.
 		using (FileStream fileStream = File.Open(new string(szExportedFilePath), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
@@ -159,11 +159,11 @@ internal partial class Module1
 		int result;
 		try
 		{
-			CertificateIdentifier certificateIdentifier = new CertificateIdentifier(new X509Certificate2(new string(szSourcePath)));
-			CertificateIdentifier certificateIdentifier2 = new CertificateIdentifier(new X509Certificate2(new string(szDestPath)));
+			CertificateIdentifier sourceIdentifier = new CertificateIdentifier(new X509Certificate2(new string(szSourcePath)));
+			CertificateIdentifier destIdentifier = new CertificateIdentifier(new X509Certificate2(new string(szDestPath)));
 			// Returns 1 only when both files load and their identifiers are equal. A file that
 			// fails to load gives 0, the same as different certificates.
-			result = (certificateIdentifier2.Equals(certificateIdentifier) ? 1 : 0);
+			result = (destIdentifier.Equals(sourceIdentifier) ? 1 : 0);
 		}
 		catch (Exception ex)
 		{
@@ -175,9 +175,9 @@ internal partial class Module1
 
 	internal unsafe static int IsValidCertificate(COPCUAWrapperImp* t, char* szCertFilePath)
 	{
-		string text = new string(szCertFilePath);
+		string certFilePath = new string(szCertFilePath);
 		// A missing file returns 0 without trying to load it.
-		bool flag = !File.Exists(text);
+		bool flag = !File.Exists(certFilePath);
 		int result;
 		if (flag)
 		{
@@ -189,7 +189,7 @@ internal partial class Module1
 			{
 				// A certificate counts as valid when it loads. Its chain, trust and expiry are not
 				// checked here.
-				new X509Certificate2(text);
+				new X509Certificate2(certFilePath);
 				result = 1;
 			}
 			catch (Exception ex)
@@ -218,7 +218,7 @@ internal partial class Module1
 	/// The client-side methods from here to WriteNodeValue do nothing. Those returning int always
 	/// report 0.
 	/// </summary>
-	internal unsafe static int ConnectToServer(COPCUAWrapperImp* t, char* szEndpointUil)
+	internal unsafe static int ConnectToServer(COPCUAWrapperImp* t, char* szEndpointUrl)
 	{
 		return 0;
 	}
@@ -272,7 +272,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void FreeServerHandle(af* t)
+	internal unsafe static void FreeServerHandle(gcroot* t)
 	{
 		// Unlike the COPCUAWrapperImp methods, t here points straight at the handle slot, which
 		// COPCUAWrapperImp keeps at offset 8.
@@ -282,7 +282,7 @@ internal partial class Module1
 		*(int*)t = 0;
 	}
 
-	internal unsafe static CAOPCUAServer GetServer(af* t)
+	internal unsafe static CAOPCUAServer GetServer(gcroot* t)
 	{
 		nint intPtr = new IntPtr(*(int*)t);
 		return (CAOPCUAServer)((GCHandle)intPtr).Target;

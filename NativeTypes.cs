@@ -11,15 +11,15 @@ using Opc.Ua;
 public struct COPCUAWrapperImp
 {
 	[FieldOffset(8)]
-	public af m_server;
+	public gcroot m_server;
 
 	[FieldOffset(12)]
-	public ATL.z m_configPath;
+	public ATL.CStringW m_configPath;
 }
 
 /// <summary>The gcroot slot that holds the server's GCHandle as a 32-bit value.</summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-public struct af
+public struct gcroot
 {
 	public int m_handle;
 }
@@ -27,7 +27,7 @@ public struct af
 namespace ATL
 {
 	/// <summary>A CStringW: one pointer to its UTF-16 buffer.</summary>
-	public unsafe struct z
+	public unsafe struct CStringW
 	{
 		public char* m_pszData;
 	}
@@ -69,9 +69,9 @@ internal partial class Module1
 	/// Loads the configuration whose path Initialize stored at offset 12. Null when the file is
 	/// missing or is not a configuration.
 	/// </summary>
-	internal unsafe static ApplicationConfiguration gu(COPCUAWrapperImp* t)
+	internal unsafe static ApplicationConfiguration LoadApplicationConfiguration(COPCUAWrapperImp* t)
 	{
-		string path = new string(((ATL.z*)((nint)t + 12))->m_pszData);
+		string path = new string(((ATL.CStringW*)((nint)t + 12))->m_pszData);
 		try
 		{
 			return File.Exists(path) ? ApplicationConfiguration.Load(new FileInfo(path), ApplicationType.Server, null) : null;
