@@ -7,7 +7,6 @@ using Opc.Ua.Server;
 using System.IO; 
 using System.Xml.Serialization; 
 using OpcUaServer;
-using System.Runtime.InteropServices;
 
 partial class CAOPCUANodeMgr : CustomNodeManager2
 {
@@ -36,7 +35,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
    public override void CreateAddressSpace(IDictionary<Opc.Ua.NodeId, IList<Opc.Ua.IReference>> externalReferences)
     {
         IList<Opc.Ua.IReference> references = null;
-        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace begin", new object[0]);  
+        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace begin");  
 
         // this managers root folder.
         base.CreateAddressSpace(externalReferences);
@@ -71,7 +70,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         // add node to dictionary.
         m_NodeDictionary.Add(m_root.NodeId.Format(), m_root.NodeId); 
 
-        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace end", new object[0]);
+        Utils.Trace("CAOPCUANodeMgr::CreateAddressSpace end");
 
         // Runs after the root is registered, and hangs its property off the Server object owned by
         // the diagnostics node manager.
@@ -346,7 +345,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
     public override void SetMonitoringMode(Opc.Ua.Server.OperationContext context, MonitoringMode monitoringMode, IList<IMonitoredItem> monitoredItems, IList<bool> processedItems, IList<ServiceResult> errors)
     {
 
-        Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] begin", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] begin");
         
         ServerSystemContext systemContext = m_systemContext.Copy(context);
 
@@ -365,7 +364,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
                 processedItems[i] = processed; 
             }
 
-        Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] end", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::SetMonitoringMode] end");
         }
         finally
         {
@@ -422,13 +421,12 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
 
 
             int mask = (variable.AccessLevel != AccessLevels.CurrentRead ? 1 : 0);
-            DateTime now = timestamp;
 
             BaseVariableState baseVariable = variable;
             UpdateVariable(SystemContext, Value, Quality, mask, ref baseVariable);
             // The caller's timestamp is set after UpdateVariable and before ClearChangeMasks, so
             // it is the one in place when the change is reported.
-            variable.Timestamp = now;
+            variable.Timestamp = timestamp;
             variable.ClearChangeMasks(SystemContext, true);
 
         }
@@ -838,7 +836,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
         MonitoredItemModifyRequest itemToModify,
         out MonitoringFilterResult filterError)
     {
-        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] begin", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] begin");
 
         filterError = null;
 
@@ -917,7 +915,7 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
             filter,
             range);
 
-        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] end", new object[0]);
+        Utils.Trace("[CAOPCUANodeMgr::ModifyMonitoredItem] end");
 
         return ServiceResult.Good;
 
@@ -926,7 +924,6 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
    /// <summary>
    /// Checks if the value needs validation.
    /// </summary>
-    [return: MarshalAsAttribute(UnmanagedType.U1)]
     protected virtual bool ValidateNode(ServerSystemContext context, NodeState node)
     {
         if (node.ValidationRequired)
@@ -1030,8 +1027,6 @@ partial class CAOPCUANodeMgr : CustomNodeManager2
 
             // Monitor is re-entrant, so taking m_cs here works when called from
             // CreateMonitoredItems, which already holds it.
-            NodeState node = null;
-
             // check if it is a predefined node.
             return FindPredefinedNode(nodeId, null);
         }

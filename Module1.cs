@@ -27,26 +27,22 @@ internal partial class Module1
 		CAOPCUAServer server = new CAOPCUAServer();
 		// Offset 8 of the native object holds a GCHandle stored as a 32-bit int. The handle must
 		// already be allocated, because this only replaces its Target.
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		GCHandle gchandle = (GCHandle)intPtr;
+		GCHandle gchandle = GCHandle.FromIntPtr(new IntPtr(t->m_server.m_handle));
 		gchandle.Target = server;
 		// Offset 12 holds the native string that receives the configuration path.
-		char* string_ = (char*)((nint)t + 12);
-		Module1.AssignString((ATL.CStringW*)string_, sConfigPath);
+		Module1.AssignString(&t->m_configPath, sConfigPath);
 		return 0;
 	}
 
 	internal unsafe static int StartServer(COPCUAWrapperImp* t)
 	{
-		new ApplicationConfiguration();
 		int result;
 		try
 		{
 			ApplicationConfiguration applicationConfiguration = Module1.LoadApplicationConfiguration(t);
-			bool flag = null == applicationConfiguration;
-			if (flag)
+			if (applicationConfiguration == null)
 			{
-				Utils.Trace("[COPCUAWrapperImp::StartServer()]  can not load application configuration", new object[0]);
+				Utils.Trace("[COPCUAWrapperImp::StartServer()]  can not load application configuration");
 				// -2147467259 is E_FAIL (0x80004005), the failure code that every method here
 				// returns.
 				result = -2147467259;
@@ -57,16 +53,13 @@ internal partial class Module1
 				// certificate has been placed in the trust list, for example through
 				// TrustCertificate.
 				applicationConfiguration.SecurityConfiguration.AutoAcceptUntrustedCertificates = false;
-				((ServerBase)Module1.GetServer((gcroot*)((nint)t + 8))).Start(applicationConfiguration);
+				Module1.GetServer(&t->m_server).Start(applicationConfiguration);
 				result = 0;
 			}
 		}
 		catch (Exception ex)
 		{
-			Utils.Trace("[COPCUAWrapperImp::UA_StartServer] Exception {0}\n", new object[]
-			{
-				ex.Message
-			});
+			Utils.Trace("[COPCUAWrapperImp::UA_StartServer] Exception {0}\n", ex.Message);
 			result = -2147467259;
 		}
 		return result;
@@ -74,46 +67,37 @@ internal partial class Module1
 
 	internal unsafe static void StopServer(COPCUAWrapperImp* t)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		GCHandle gchandle = (GCHandle)intPtr;
+		GCHandle gchandle = GCHandle.FromIntPtr(new IntPtr(t->m_server.m_handle));
 		// The Target is null until Initialize has run, so stopping before then does nothing.
-		bool flag = gchandle.Target == null;
-		if (!flag)
+		if (gchandle.Target != null)
 		{
-			intPtr = new IntPtr(*(int*)((nint)t + 8));
-			gchandle = (GCHandle)intPtr;
 			((ServerBase)gchandle.Target).Stop();
 		}
 	}
 
 	internal unsafe static char* CreateTag(COPCUAWrapperImp* t, char* sTagName, tagVARIANT* Value, ushort InitialQuality, int IsWritable)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).CreateTag(sTagName, Value, InitialQuality, IsWritable);
+		return Module1.GetServer(&t->m_server).CreateTag(sTagName, Value, InitialQuality, IsWritable);
 	}
 
 	internal unsafe static int UpdateTag(COPCUAWrapperImp* t, char* sNodeId, tagVARIANT* Value, ushort Quality)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTag(sNodeId, Value, Quality);
+		return Module1.GetServer(&t->m_server).UpdateTag(sNodeId, Value, Quality);
 	}
 
 	internal unsafe static int UpdateTagWithTimestamp(COPCUAWrapperImp* t, char* sNodeId, tagVARIANT* Value, ushort Quality, _FILETIME timestamp)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).UpdateTagWithTimestamp(sNodeId, Value, Quality, timestamp);
+		return Module1.GetServer(&t->m_server).UpdateTagWithTimestamp(sNodeId, Value, Quality, timestamp);
 	}
 
 	internal unsafe static int RemoveTag(COPCUAWrapperImp* t, char* sNodeId)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).RemoveTag(sNodeId);
+		return Module1.GetServer(&t->m_server).RemoveTag(sNodeId);
 	}
 
 	internal unsafe static int SetTagProperty(COPCUAWrapperImp* t, char* sNodeId, char* sPropertyName, tagVARIANT* Value)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).SetTagProperty(sNodeId, sPropertyName, Value);
+		return Module1.GetServer(&t->m_server).SetTagProperty(sNodeId, sPropertyName, Value);
 	}
 
 	internal unsafe static int ExportCertificate(COPCUAWrapperImp* t, char* szSourceCertFileName, char* szExportedFilePath)
@@ -177,9 +161,8 @@ internal partial class Module1
 	{
 		string certFilePath = new string(szCertFilePath);
 		// A missing file returns 0 without trying to load it.
-		bool flag = !File.Exists(certFilePath);
 		int result;
-		if (flag)
+		if (!File.Exists(certFilePath))
 		{
 			result = 0;
 		}
@@ -203,14 +186,12 @@ internal partial class Module1
 
 	internal unsafe static uint GetSessionCount(COPCUAWrapperImp* t)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		return ((CAOPCUAServer)((GCHandle)intPtr).Target).GetSessionCount();
+		return Module1.GetServer(&t->m_server).GetSessionCount();
 	}
 
 	internal unsafe static int StartReceiveClientConnection(COPCUAWrapperImp* t)
 	{
-		nint intPtr = new IntPtr(*(int*)((nint)t + 8));
-		((CAOPCUAServer)((GCHandle)intPtr).Target).StartReceiveClientConnection();
+		Module1.GetServer(&t->m_server).StartReceiveClientConnection();
 		return 0;
 	}
 
@@ -276,15 +257,12 @@ internal partial class Module1
 	{
 		// Unlike the COPCUAWrapperImp methods, t here points straight at the handle slot, which
 		// COPCUAWrapperImp keeps at offset 8.
-		nint intPtr = new IntPtr(*(int*)t);
-		GCHandle gchandle = (GCHandle)intPtr;
-		gchandle.Free();
-		*(int*)t = 0;
+		GCHandle.FromIntPtr(new IntPtr(t->m_handle)).Free();
+		t->m_handle = 0;
 	}
 
 	internal unsafe static CAOPCUAServer GetServer(gcroot* t)
 	{
-		nint intPtr = new IntPtr(*(int*)t);
-		return (CAOPCUAServer)((GCHandle)intPtr).Target;
+		return (CAOPCUAServer)GCHandle.FromIntPtr(new IntPtr(t->m_handle)).Target;
 	}
 }

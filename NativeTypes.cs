@@ -71,7 +71,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static ApplicationConfiguration LoadApplicationConfiguration(COPCUAWrapperImp* t)
 	{
-		string path = new string(((ATL.CStringW*)((nint)t + 12))->m_pszData);
+		string path = new string(t->m_configPath.m_pszData);
 		try
 		{
 			return File.Exists(path) ? ApplicationConfiguration.Load(new FileInfo(path), ApplicationType.Server, null) : null;

@@ -24,7 +24,7 @@ static unsafe class WrapperHost
         while (!string.IsNullOrEmpty(line = Console.ReadLine()))
             Console.WriteLine(Run(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)));
         Module1.StopServer(t);
-        Module1.FreeServerHandle((gcroot*)(m + 8));
+        Module1.FreeServerHandle(&t->m_server);
     }
 
     // A number becomes a double, anything else a string, in the one VARIANT buffer.

@@ -19,7 +19,7 @@ internal unsafe sealed class Host : IDisposable
         *(int*)((byte*)T + 8) = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
     }
 
-    public CAOPCUAServer Server => Module1.GetServer((gcroot*)((byte*)T + 8));
+    public CAOPCUAServer Server => Module1.GetServer(&T->m_server);
     public CAOPCUANodeMgr NodeManager => (CAOPCUANodeMgr)Server.ServerInternal.NodeManager.NodeManagers[1];
     public string Trusted => Path.Combine(Dir, "trusted");
     public string Rejected => Path.Combine(Dir, "rejected");
@@ -100,7 +100,7 @@ internal unsafe sealed class Host : IDisposable
     public void Dispose()
     {
         Module1.StopServer(T);
-        Module1.FreeServerHandle((gcroot*)((byte*)T + 8));
+        Module1.FreeServerHandle(&T->m_server);
         Marshal.FreeHGlobal((IntPtr)T);
         Directory.Delete(Dir, true);
     }
